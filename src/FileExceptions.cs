@@ -2,6 +2,11 @@ using System;
 
 namespace SG_Flash_Updater
 {
+    /// <summary>
+    /// Which of the two flash files an error is about.
+    /// </summary>
+    public enum FileType { Master, Slave }
+
     #region Exceptions related to reading the file to upgrade
     /// <summary>
     /// Thrown by getPackedString while packing the master file. Caught as UpdaterException and
