@@ -115,7 +115,7 @@ namespace SG_Flash_Updater
                 {
                     _MasterFile = value;
 
-                    notifyPropertyChanged("MasterFile");
+                    notifyPropertyChanged("masterFile");
                 }
             }
 
@@ -132,7 +132,7 @@ namespace SG_Flash_Updater
                 if (_SlaveFile != value)
                 {
                     _SlaveFile = value;
-                    notifyPropertyChanged("SlaveFile");
+                    notifyPropertyChanged("slaveFile");
                 }
             }
         }

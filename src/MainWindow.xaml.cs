@@ -47,6 +47,11 @@ namespace SG_Flash_Updater
 
         private void startButtonClick(object sender, RoutedEventArgs e)
         {
+            // Stop re-enables Start before the last run's worker has ended. A second worker is not
+            // started on the same port until it has.
+            if (programmingTask != null && programmingTask.IsBusy)
+                return;
+
             // When this is false, getErrorText explains why. Both rely on the same file and
             // checkbox tests.
             if (flashUpdater.okToStart())
@@ -199,6 +204,7 @@ namespace SG_Flash_Updater
                 // Any failure is reported as false instead of being thrown.
                 rtVal = false;
             }
+            process.Dispose();
             return rtVal;
         }
     }
