@@ -743,7 +743,7 @@ namespace SG_Flash_Updater
                 StringBuilder sb = new StringBuilder();
                 for (ushort i = 0; i != errorList.Count; i++)
                 {
-                    sb.AppendFormat("{0}) {1}\n", i + 1, (string)errorList[i]);
+                    sb.AppendFormat("{0}) {1}\n", i + 1, errorList[i]);
                 }
                 // Drops the trailing '\n'. For example, two errors give "1) A\n2) B".
                 sb.Remove(sb.Length - 1, 1);

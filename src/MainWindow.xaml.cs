@@ -155,7 +155,7 @@ namespace SG_Flash_Updater
             OpenFileDialog ofd = new OpenFileDialog();
             ofd.DefaultExt = ".s19";
             ofd.Filter = "S-Record File (.s19)|*.s19";
-            ofd.InitialDirectory = (flashUpdater.masterFile);
+            ofd.InitialDirectory = flashUpdater.masterFile;
 
             //Show Open Dialog
             Nullable<bool> result = ofd.ShowDialog();
@@ -170,7 +170,7 @@ namespace SG_Flash_Updater
             OpenFileDialog ofd = new OpenFileDialog();
             ofd.DefaultExt = ".hex";
             ofd.Filter = "Intel Hex File (.hex)|*.hex";
-            ofd.InitialDirectory = (flashUpdater.slaveFile);
+            ofd.InitialDirectory = flashUpdater.slaveFile;
 
             //Show Open Dialog
             Nullable<bool> result = ofd.ShowDialog();
